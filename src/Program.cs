@@ -303,6 +303,10 @@ namespace FlashBurner
 
             Console.WriteLine("");
 
+            // Built again now that the registry and the arguments have set the flags its
+            // constructor reads; the field initializer ran before Main.
+            BaseDesc = new BaseDescriptors();
+
             //Let's take an action
             if (ArgumentsOK)
             {
@@ -693,9 +697,7 @@ namespace FlashBurner
                     {
                         BaseDesc.Manufacturer_String = Line.Substring(Line.IndexOf("=") + 2);
                     }
-                    // Also matches "ProductID" lines, so Product_String is set from them too; the
-                    // order of lines in the file decides which value remains.
-                    if (Line.StartsWith("Product"))
+                    if (Line.StartsWith("Product") && !Line.StartsWith("ProductID"))
                     {
                         BaseDesc.Product_String = Line.Substring(Line.IndexOf("=") + 2);
                     }
@@ -957,7 +959,7 @@ namespace FlashBurner
                             int iBytesReturned;
                             // The whole image is sent in one IOCTL with no output buffer.
                             if (FilesAccess.DeviceIoControl(hDevice,
-                                                   (uint)HidAccess.HID_Transfers.USB_HID_SETUP_DOWNLOAD_DATA,
+                                                   (int)HidAccess.HID_Transfers.USB_HID_SETUP_DOWNLOAD_DATA,
                                                    DBufPtr, DBuf.Length,
                                                    IntPtr.Zero, 0, out iBytesReturned, IntPtr.Zero))
                             {
