@@ -487,7 +487,8 @@ namespace FlashBurner
           }
           set
           {
-              if (ValidateMaximumStringLenght(value, 64))
+              // The container ID is parsed from the serial as hex, so other text is not stored.
+              if (ValidateMaximumStringLenght(value, 64) && Program.ValidateHexChars(value))
               {
                   _Serial_String = GetBytesFromStringDescriptor(value);
                   _Serial_bLength = System.Convert.ToByte(_Serial_String.Length + 2);
@@ -948,12 +949,13 @@ namespace FlashBurner
           if (Program.USeDieIDinSerNum == false)
           {
               //A Temp change for empty serial number containing device         
-              byte[] tempSerial = _Serial_String;
-              // Writes into the _Serial_String array itself, not a copy, so the second UTF-16 byte
-              // of the first serial character stays changed after this call. Serial_String reads
-              // drop only zero bytes, so a later read includes that byte, and the container ID is
-              // rebuilt from it on the next serial edit. Throws if the serial string is empty.
-              tempSerial[0x01] = 0xCA;
+              byte[] tempSerial = (byte[])_Serial_String.Clone();
+              // Marks a copy, so the stored serial keeps its zero high byte; an empty serial has
+              // nothing to mark.
+              if (tempSerial.Length > 0x01)
+              {
+                  tempSerial[0x01] = 0xCA;
+              }
               Descriptors.AddRange(tempSerial);
           }
           else

@@ -111,7 +111,7 @@ namespace FlashBurner
                     {
                         // 13 characters is a header of 11 plus at least one data byte, so records
                         // with no data count as too short.
-                        if (HexContent[i].Length > 13)
+                        if (HexContent[i].Length >= 13)
                         {
                             List<byte> Temp = new List<byte>();
 
@@ -174,16 +174,18 @@ namespace FlashBurner
                             return false;
                         }
                     }
-                    else if (i == HexContent[i].Length)
-                    {
-                        Message = "Invalid File. End of file was reached with having a proper identifier.";
-                        return false;
-                    }
                     else
                     {
                         Message = "Invalid File. File Content at line " + (i + 1) + " is not valid.";
                         return false;
                     }
+                }
+
+                // The loop runs past the last line only when no end-of-file record was found.
+                if (i == HexContent.Length)
+                {
+                    Message = "Invalid File. End of file was reached without a proper identifier.";
+                    return false;
                 }
 
                 return true;

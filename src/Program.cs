@@ -427,7 +427,7 @@ namespace FlashBurner
                                 }
 
                                 // One failure makes the final exit code 1 even if later devices
-                                // succeed.
+                                // succeed in loop mode.
                                 if (!ProgramFromBootLoader(BLDev))
                                 {
                                     DevicesProgrammingOk = false;
@@ -473,7 +473,9 @@ namespace FlashBurner
                         PopulateDevicesList();
                     }
                     //No boot loaders present and not in loop mode (aka. free-run mode, non-stop programation mode)
-                    while (BootLoaderDevices.Count > 0 || LoopExecution);   //In loop mode this runs until the user gives the Ctrl+C escape command
+                    // A failed device stays a boot loader, so outside loop mode it ends the run
+                    // rather than being picked again.
+                    while ((BootLoaderDevices.Count > 0 && DevicesProgrammingOk) || LoopExecution);   //In loop mode this runs until the user gives the Ctrl+C escape command
 
                     if (DevicesProgrammingOk)
                     {
@@ -779,7 +781,7 @@ namespace FlashBurner
             byte btDescriptorChecksum = Checksum(Final_Buffer);
 
             // Create the file stream from the firmware file selected
-            FileStream FirmwareFile = File.Open(FirmwarePath, FileMode.Open);
+            FileStream FirmwareFile = File.Open(FirmwarePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             byte[] FileInBytes;
             FileInfo FI = new FileInfo(FirmwarePath);
             string FileExtension = FI.Extension.ToUpper();
@@ -921,9 +923,10 @@ namespace FlashBurner
                     }
 
                 }
-                catch
+                catch (Exception e)
                 {
-                    
+                    WriteErrorMessage("FlashBurner driver installation failed. " + e.Message);
+                    return false;
                 }
             }
 
@@ -934,8 +937,7 @@ namespace FlashBurner
             if (DBuf != null)
             {
                 IntPtr DBufPtr = IntPtr.Zero;
-                // This unmanaged copy is never freed in the shown code, so each programming call
-                // leaves its buffer allocated.
+                // Freed once the download is done or has failed.
                 DBufPtr = Marshal.AllocHGlobal(DBuf.Length);
                 Marshal.Copy(DBuf, 0, DBufPtr, DBuf.Length);
 
@@ -963,6 +965,8 @@ namespace FlashBurner
                                                    DBufPtr, DBuf.Length,
                                                    IntPtr.Zero, 0, out iBytesReturned, IntPtr.Zero))
                             {
+                                hDevice.Close();
+                                Marshal.FreeHGlobal(DBufPtr);
                                 //Reset the device
                                 BLDev.ResetDevice(RAMorNotFlash);
 
@@ -973,6 +977,7 @@ namespace FlashBurner
                             }
                             else
                             {
+                                hDevice.Close();
                                 WriteErrorMessage("Programming Failed - " + BLDev.FriendlyPath);
                             }
                         }
@@ -990,6 +995,7 @@ namespace FlashBurner
                 {
                     WriteErrorMessage("USB_HID_SETUP_DOWNLOAD_DATA command failed.\n");
                 }
+                Marshal.FreeHGlobal(DBufPtr);
             }
             else
             {
@@ -1092,6 +1098,7 @@ namespace FlashBurner
             disk = new ManagementObject("win32_logicaldisk.deviceid=\"" + System.Environment.ExpandEnvironmentVariables("%SystemDrive%").Substring(0, 1) + ":\"");
             //4-byte disk volume serial number
             string VolumeSerial = disk.GetPropertyValue("VolumeSerialNumber").ToString();
+            disk.Dispose();
             serial += VolumeSerial;
 
             return serial;

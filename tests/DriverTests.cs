@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 
 namespace FlashBurner.Tests
@@ -17,12 +18,14 @@ namespace FlashBurner.Tests
             }
         }
 
-        [Fact]
-        public void ReportsMissingInstallerFiles()
+        [Theory]
+        [InlineData("/s 0 /f")]
+        [InlineData("/f")]
+        public void ReportsMissingInstallerFiles(string Arguments)
         {
             using (Burner Run = new Burner("FF01 0451 926B 1 0"))
             {
-                Run.Run("/s", "0", "/f", Run.Firmware(8));
+                Run.Run(Arguments.Split(' ').Concat(new[] { Run.Firmware(8) }).ToArray());
 
                 Assert.Contains("Driver installation files are missing. Check that the WDFAPLDR.sys file is located on this same directory.", Run.Output);
                 Run.AssertRefused("FlashBurner driver installation failed.");

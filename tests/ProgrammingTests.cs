@@ -66,11 +66,37 @@ namespace FlashBurner.Tests
         {
             using (Burner Run = new Burner("BB01 0451 926B 1 1"))
             {
-                string Hex = Run.WriteFile("fw.hex", string.Join("\n", ":020000040000FA", Record(0, 0, 1, 2, 3, 4), Record(4, 0, 0xA0, 0xB0), ":00000001FF"));
+                string Hex = Run.WriteFile("fw.hex", string.Join("\n", ":020000040000FA", Record(0, 0, 1, 2, 3, 4), Record(4, 0, 0xA0, 0xB0), Record(6, 0, 0xC0), ":00000001FF"));
                 Run.Run("/f", Hex);
 
                 Assert.Equal(0, Run.ExitCode);
-                Assert.Equal(new byte[] { 1, 2, 3, 4, 0xA0, 0xB0 }, new DownloadImage(Run.Image("BB01")).Firmware);
+                Assert.Equal(new byte[] { 1, 2, 3, 4, 0xA0, 0xB0, 0xC0 }, new DownloadImage(Run.Image("BB01")).Firmware);
+            }
+        }
+
+        [Fact]
+        public void ProgramsAFirmwareFileThatCannotBeWritten()
+        {
+            using (Burner Run = new Burner("BB01 0451 926B 1 1"))
+            {
+                string Firmware = Run.Firmware(16);
+                // Immutable, so that not even root may open it for writing.
+                using (Process Chattr = Process.Start("chattr", "+i \"" + Firmware + "\""))
+                {
+                    Chattr.WaitForExit();
+                    Assert.Equal(0, Chattr.ExitCode);
+                }
+                try
+                {
+                    Run.Run("/f", Firmware);
+                }
+                finally
+                {
+                    Process.Start("chattr", "-i \"" + Firmware + "\"").WaitForExit();
+                }
+
+                Assert.Equal(0, Run.ExitCode);
+                Assert.True(Run.Programmed("BB01"));
             }
         }
 
@@ -80,11 +106,12 @@ namespace FlashBurner.Tests
         [InlineData(":020000040000FA", ":0400040001020304EE", "Invalid File. Memory addresses are not continuous. (Line 2).")]
         [InlineData(":020000040000FA", ":0400000201020304EE", "Invalid File. Unsupported record type. (Line 2).")]
         [InlineData(":020000040001F9", ":0400000001020304F2", "The selected .hex file is not valid.")]
-        public void RefusesBadHexFile(string FirstLine, string DataLine, string Message)
+        [InlineData(":020000040000FA", ":0400000001020304F2", "Invalid File. End of file was reached without a proper identifier.", ":0400040005060708DE")]
+        public void RefusesBadHexFile(string FirstLine, string DataLine, string Message, string LastLine = ":00000001FF")
         {
             using (Burner Run = new Burner("BB01 0451 926B 1 1"))
             {
-                Run.Run("/f", Run.WriteFile("fw.hex", string.Join("\n", FirstLine, DataLine, ":00000001FF")));
+                Run.Run("/f", Run.WriteFile("fw.hex", string.Join("\n", FirstLine, DataLine, LastLine)));
                 Run.AssertRefused("Error processing the file." + Message);
             }
         }

@@ -34,15 +34,16 @@ namespace FlashBurner.Tests
             }
         }
 
-        [Fact]
-        public void IgnoreDieIdMarksTheSerial()
+        [Theory]
+        [InlineData("1234", new byte[] { 0x0A, 0x03, (byte)'1', 0xCA, (byte)'2', 0, (byte)'3', 0, (byte)'4', 0 })]
+        [InlineData("", new byte[] { 0x02, 0x03 })]
+        public void IgnoreDieIdMarksTheSerial(string Serial, byte[] Descriptor)
         {
             using (Burner Run = new Burner("EE01 0451 926B 1 1"))
             {
-                Run.Run("/ssn", "1234", "/iid", "/f", Run.Firmware(8));
+                Run.Run("/ssn", Serial, "/iid", "/f", Run.Firmware(8));
 
-                Assert.Equal(new byte[] { 0x0A, 0x03, (byte)'1', 0xCA, (byte)'2', 0, (byte)'3', 0, (byte)'4', 0 },
-                    new DownloadImage(Run.Image("EE01")).OfType(0x03)[3]);
+                Assert.Equal(Descriptor, new DownloadImage(Run.Image("EE01")).OfType(0x03)[3]);
             }
         }
 

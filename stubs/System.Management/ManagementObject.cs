@@ -5,7 +5,7 @@ using Mono.Unix.Native;
 
 namespace System.Management
 {
-    public class ManagementBaseObject
+    public class ManagementBaseObject : ComponentModel.Component
     {
         private readonly string _drive;
 
